@@ -2,14 +2,12 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using AlvaTix.CloudClient.Forms;
-using AlvaTix.CloudClient.Installation;
 using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using AlvaTix.CloudClient.Models;
 using AlvaTix.CloudClient.Services;
 using AlvaTix.CloudClient.Utilities;
-using AlvaTix.CloudClient.Controls;
 
 namespace AlvaTix.CloudClient.Forms;
 
