@@ -187,7 +187,13 @@ internal sealed class Stub : IDisposable
 
     public static Stub OpcUa(int port = 0) => new("opcua-server.js", "address-space.json", port);
 
-    public static Stub Cloud() => new("cloud-server.js", "cloud-data.json");
+    public static Stub Cloud()
+    {
+        Directory.CreateDirectory(Path.Combine(Ui.Home, "installers"));
+        foreach (var installer in Directory.GetFiles(Path.Combine(Ui.Stubs, "installers")))
+            File.Copy(installer, Path.Combine(Ui.Home, "installers", Path.GetFileName(installer)));
+        return new("cloud-server.js", "cloud-data.json");
+    }
 
     public string Url => $"opc.tcp://127.0.0.1:{Port}";
 
@@ -226,17 +232,17 @@ internal sealed class Dialogs : IDisposable
     {
         foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
         {
+            var buttons = Descendants(dialog).OfType<Button>().ToList();
+            var fileName = Descendants(dialog).FirstOrDefault(c => c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown);
+            if (fileName != null)
+            {
+                fileName.Text = SaveAs;
+                buttons.First(b => b.Text == "Save").PerformClick();
+                continue;
+            }
             var text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string;
             var list = dialog.Controls.OfType<ListView>().FirstOrDefault();
             Seen.Add(dialog.Text + ": " + (text ?? string.Join("\n", list?.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text) ?? Array.Empty<string>())));
-            var buttons = Descendants(dialog).OfType<Button>().ToList();
-            var fileName = Descendants(dialog).OfType<ComboBox>().FirstOrDefault();
-            if (fileName != null && SaveAs.Length > 0)
-            {
-                fileName.Text = SaveAs;
-                buttons.First(b => b.Text.Replace("&", "") == "Save").PerformClick();
-                continue;
-            }
             string answer = _answers.Count > 0 ? _answers.Dequeue() : "OK";
             var button = buttons.FirstOrDefault(b => b.Text.Replace("&", "") == answer);
             if (button != null)

@@ -43,7 +43,7 @@ public partial class MainWindow : Form
     private readonly Panel _operatorDashboardPanel;
     private readonly ListView _tagListView;
     private readonly Label _bufferStatusValue;
-    private readonly System.Windows.Forms.Timer _connectionCheckTimer = new() { Interval = 30000 };
+    private readonly System.Windows.Forms.Timer _connectionCheckTimer = new() { Interval = 10000 };
     private readonly ToolStripStatusLabel opcStatusLabel = new("OPC UA: Disconnected");
     private readonly ToolStripStatusLabel internetStatusLabel = new("Internet: -");
     private readonly ToolStripStatusLabel backendStatusLabel = new("Backend: -");
