@@ -68,9 +68,18 @@ internal static class Ui
             }
             finally
             {
-                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                    form.Dispose();
-                done.Set();
+                try
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        form.Close();
+                        form.Dispose();
+                    }
+                }
+                finally
+                {
+                    done.Set();
+                }
             }
         });
         done.Wait();
@@ -79,13 +88,13 @@ internal static class Ui
     }
 
     /// <summary>Pumps window messages until the condition holds; fails the test after the timeout.</summary>
-    public static void WaitFor(Func<bool> condition, string what, int timeoutMs = 20000)
+    public static void WaitFor(Func<bool> condition, string what, int timeoutMs = 20000, Form? log = null)
     {
         var watch = Stopwatch.StartNew();
         while (!condition())
         {
             if (watch.ElapsedMilliseconds > timeoutMs)
-                throw new TimeoutException("Timed out waiting for " + what);
+                throw new TimeoutException("Timed out waiting for " + what + (log == null ? "" : "; log: " + Text(log, "statusLogBox")));
             Application.DoEvents();
             Thread.Sleep(20);
         }
@@ -124,7 +133,7 @@ internal static class Ui
         Find<ComboBox>(window, "serverCombo").Text = url;
         Find<ComboBox>(window, "authCombo").SelectedIndex = auth;
         Click(window, "connectBtn");
-        WaitFor(() => Text(window, "statusValue").Contains("Total Discovered Tags"), "the connection");
+        WaitFor(() => Text(window, "statusValue").Contains("Total Discovered Tags"), "the connection", log: window);
     }
 
     public static int FreePort()

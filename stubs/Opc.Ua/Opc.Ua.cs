@@ -186,8 +186,12 @@ namespace Opc.Ua.Client
             string? line;
             try
             {
-                _writer.WriteLine(request.ToString(Newtonsoft.Json.Formatting.None));
-                line = _reader.ReadLine();
+                // Requests from several threads (the poll, a browse) share the channel one at a time.
+                lock (_writer)
+                {
+                    _writer.WriteLine(request.ToString(Newtonsoft.Json.Formatting.None));
+                    line = _reader.ReadLine();
+                }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
