@@ -22,8 +22,6 @@ namespace Opc.Ua
 
         public static implicit operator StatusCode(uint code) => new StatusCode(code);
 
-        public static bool IsGood(StatusCode status) => (status.Code & 0xC0000000) == 0;
-
         public override string ToString() => StatusCodes.GetName(Code);
     }
 
