@@ -3,7 +3,8 @@
  * NativeWindowsService imports. Build: gcc -shared -fPIC -o stubs/libadvapi32.dll.so stubs/advapi32.c -lpthread
  * (Mono looks up "advapi32.dll" as libadvapi32.dll.so on LD_LIBRARY_PATH).
  * StartServiceCtrlDispatcher runs the first entry's service main on a new thread and returns true when
- * it ends; SetServiceStatus prints each state; SIGTERM or SIGINT sends the stop control to the handler.
+ * it ends; SetServiceStatus prints each state and any exit code; SIGTERM or SIGINT sends the stop
+ * control to the handler.
  */
 #include <pthread.h>
 #include <signal.h>
@@ -71,7 +72,10 @@ int SetServiceStatus(void *handle, service_status *status)
 {
     static const char *names[] = { "?", "STOPPED", "START_PENDING", "STOP_PENDING", "RUNNING" };
     int state = status->state;
-    printf("SCM: SERVICE_%s\n", state >= 1 && state <= 4 ? names[state] : names[0]);
+    printf("SCM: SERVICE_%s", state >= 1 && state <= 4 ? names[state] : names[0]);
+    if (status->exit_code != 0)
+        printf(" exit %d/%d", status->exit_code, status->specific_exit_code);
+    printf("\n");
     fflush(stdout);
     return 1;
 }

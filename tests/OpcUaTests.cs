@@ -27,6 +27,23 @@ public class OpcUaTests
     }
 
     [Fact]
+    public void ADiscoveryThatFailsAfterTheConnectKeepsTheSessionAndSaysSo()
+    {
+        Ui.Run(() =>
+        {
+            using var server = Stub.OpcUa();
+            Ui.SaveTags(server.Url, (Counter, "\"IsActive\":true"));
+            File.WriteAllText(Directory.GetFiles(Path.Combine(Ui.AppData, "Tags")).Single(), "{\"Tags\":[");
+            var window = Ui.Open();
+            Ui.Find<ComboBox>(window, "serverCombo").Text = server.Url;
+            Ui.Click(window, "connectBtn");
+            Ui.WaitFor(() => Ui.Text(window, "statusValue").StartsWith("[WARN] Tag discovery failed: "), "the discovery failure");
+            Assert.False(Ui.Find<Button>(window, "connectBtn").Enabled);
+            Assert.True(Ui.Find<Button>(window, "disconnectBtn").Enabled);
+        });
+    }
+
+    [Fact]
     public void AFailedConnectArmsAutoRetryWhichConnectsOnceTheServerIsUp()
     {
         Ui.Run(() =>

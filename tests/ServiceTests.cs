@@ -27,6 +27,24 @@ public class ServiceTests
     }
 
     [Fact]
+    public void GrantPermissionsSaysWhetherTheCommandSucceeded()
+    {
+        Ui.Run(() =>
+        {
+            var window = Ui.Open();
+            using var dialogs = new Dialogs();
+            Ui.Click(window, "btnFixPerms");
+            Ui.WaitFor(() => dialogs.Seen.Count == 1, "the first message");
+            Environment.SetEnvironmentVariable("STUB_EXIT", "1");
+            Ui.Click(window, "btnFixPerms");
+            Ui.WaitFor(() => dialogs.Seen.Count == 2, "the second message");
+            Assert.StartsWith("Permissions Granted: ", dialogs.Seen[0]);
+            Assert.StartsWith("Permissions Not Granted: ", dialogs.Seen[1]);
+            Assert.True(Ui.Find<Button>(window, "btnFixPerms").Enabled);
+        });
+    }
+
+    [Fact]
     public void RunsAsTheCollectorServiceLoggingTheActiveTagUntilStopped()
     {
         Ui.Run(() =>
@@ -34,16 +52,8 @@ public class ServiceTests
             using var server = Stub.OpcUa();
             Ui.SaveConnection(server.Url);
             Ui.SaveTags(server.Url, ("ns=2;s=Counter", "\"IsActive\":true"));
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudClient.exe")}\" --service")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["LD_LIBRARY_PATH"] = Ui.Stubs;
-            using var service = Process.Start(start)!;
             var output = new System.Text.StringBuilder();
-            service.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            service.BeginOutputReadLine();
+            using var service = StartService(output);
 
             string log = Path.Combine(Ui.AppData, "collector-log.jsonl");
             Ui.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("ns=2;s=Counter"), "the collector log");
@@ -57,5 +67,33 @@ public class ServiceTests
             string states = string.Join(" ", output.ToString().Split('\n').Where(l => l.StartsWith("SCM: SERVICE_")).Select(l => l.Trim().Substring(13)));
             Assert.Equal("START_PENDING RUNNING STOP_PENDING STOPPED", states);
         });
+    }
+
+    [Fact]
+    public void AServiceWhoseWorkFailsStopsWithAnErrorCode()
+    {
+        Ui.Run(() =>
+        {
+            Ui.WriteAppData("connection-settings.json", "{");
+            var output = new System.Text.StringBuilder();
+            using var service = StartService(output);
+            Assert.True(service.WaitForExit(15000));
+            service.WaitForExit();
+            Assert.Contains("SCM: SERVICE_STOPPED exit 1066/1", output.ToString());
+        });
+    }
+
+    private static Process StartService(System.Text.StringBuilder output)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudClient.exe")}\" --service")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        };
+        start.EnvironmentVariables["LD_LIBRARY_PATH"] = Ui.Stubs;
+        var service = Process.Start(start)!;
+        service.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        service.BeginOutputReadLine();
+        return service;
     }
 }

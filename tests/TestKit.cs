@@ -50,6 +50,7 @@ internal static class Ui
         Directory.CreateDirectory(Path.Combine(Home, "AlvaTix"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
         Environment.SetEnvironmentVariable("STUB_LOG", Path.Combine(Home, "stub.log"));
+        Environment.SetEnvironmentVariable("STUB_EXIT", null);
         string bin = Path.Combine(Stubs, "bin");
         if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(bin))
             Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));

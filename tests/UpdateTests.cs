@@ -36,6 +36,10 @@ public class UpdateTests
             cloud.Edit("\"version\": \"1.2.0\"", "\"version\": \"0.9.0\"");
             Assert.Equal("Up To Date: This client is already on the latest approved version.", Answer(window, dialogs, "checkUpdateBtn"));
             Assert.False(Ui.Find<Button>(window, "downloadUpdateBtn").Enabled);
+
+            cloud.Dispose();
+            Assert.StartsWith("Update Check Error: Update check failed: ", Answer(window, dialogs, "checkUpdateBtn"));
+            Assert.StartsWith("[WARN] Update check failed: ", Ui.Text(window, "updateStatusValue"));
         });
     }
 

@@ -155,13 +155,15 @@ namespace AlvaTix.CloudClient.Forms
                 }
             }
 
-            // Shared helper: run service command elevated and refresh status
-            internal async Task RunServiceCommandAsync(string serviceCmd, Action onDone = null!)
+            // Shared helper: run service command elevated and refresh status; true when the command
+            // ran to its end with exit code 0
+            internal async Task<bool> RunServiceCommandAsync(string serviceCmd, Action onDone = null!)
             {
                 string escapedCmd = serviceCmd.Replace("'", "''");
                 string psScript = $@"
 $cmd = '{escapedCmd}'
-try {{{serviceCmd}}} catch {{}}
+try {{{serviceCmd}}} catch {{ exit 1 }}
+exit $LASTEXITCODE
 ";
                 string tempScript = Path.Combine(Path.GetTempPath(), "ES_ServiceCmd.ps1");
                 File.WriteAllText(tempScript, psScript);
@@ -174,10 +176,11 @@ try {{{serviceCmd}}} catch {{}}
                     UseShellExecute = true
                 };
 
+                bool succeeded = false;
                 try
                 {
                     using var proc = System.Diagnostics.Process.Start(startInfo);
-                    await Task.Run(() => proc!.WaitForExit(15000));
+                    succeeded = await Task.Run(() => proc!.WaitForExit(15000) && proc.ExitCode == 0);
                     File.Delete(tempScript);
                 }
                 catch (Exception)
@@ -194,7 +197,7 @@ try {{{serviceCmd}}} catch {{}}
                     try
                     {
                         using var procNormal = System.Diagnostics.Process.Start(normalStartInfo);
-                        await Task.Run(() => procNormal!.WaitForExit(15000));
+                        succeeded = await Task.Run(() => procNormal!.WaitForExit(15000) && procNormal.ExitCode == 0);
                         File.Delete(tempScript);
                     }
                     catch { }
@@ -202,6 +205,7 @@ try {{{serviceCmd}}} catch {{}}
 
                 onDone?.Invoke();
                 RefreshPermissionStatus();
+                return succeeded;
             }
 
             internal void RefreshPermissionStatus()
@@ -309,13 +313,16 @@ try {{{serviceCmd}}} catch {{}}
                 btnFixPerms.Enabled = false;
                 btnFixPerms.Text = "Fixing Permissions...";
                 string ps = "\r\n$dir = 'C:\\ProgramData\\LanviDex'\r\nif (Test-Path $dir) {\r\n    icacls.exe $dir /grant 'BUILTIN\\Users:(OI)(CI)F' /T /C /Q\r\n}\r\n";
-                await RunServiceCommandAsync(ps, () =>
+                bool succeeded = await RunServiceCommandAsync(ps, () =>
                 {
                     btnFixPerms.Text = "🛡\uFE0F Grant Full DB Permissions";
                     btnFixPerms.Enabled = true;
                     RefreshPermissionStatus();
-                    MessageBox.Show("Permissions updated successfully on C:\\ProgramData\\LanviDex and all database files.", "Permissions Granted", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 });
+                if (succeeded)
+                    MessageBox.Show("Permissions updated successfully on C:\\ProgramData\\LanviDex and all database files.", "Permissions Granted", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else
+                    MessageBox.Show("Permissions could not be updated on C:\\ProgramData\\LanviDex.\n\nAllow the administrator prompt and try again.", "Permissions Not Granted", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
             internal async void ConnectBtn_Click(object? sender, EventArgs e)
@@ -365,7 +372,16 @@ try {{{serviceCmd}}} catch {{}}
 
                     // Auto-load tags from server
                     statusValue.Text = "Discovering tags...";
-                    await discoverAndApplyTagsAsync(serverUrl, true);
+                    try
+                    {
+                        await discoverAndApplyTagsAsync(serverUrl, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        statusValue.Text = $"[WARN] Tag discovery failed: {ex.Message}";
+                        statusValue.ForeColor = Color.DarkOrange;
+                        appendStatusLog(statusValue.Text);
+                    }
 
                     tagRefreshTimer.Start();
 

@@ -162,8 +162,18 @@ public partial class MainWindow : Form
                 // Automatically refresh the latest tag inventory before the tag refresh starts.
                 statusValue.Text = "Discovering tags...";
                 // Discovery is awaited before the tag refresh timer starts, so the first refresh
-                // runs against the newly applied monitored tags.
-                await discoverAndApplyTagsAsync(serverUrl, true);
+                // runs against the newly applied monitored tags. A failed discovery leaves the
+                // session up and is reported in the status.
+                try
+                {
+                    await discoverAndApplyTagsAsync(serverUrl, true);
+                }
+                catch (Exception ex)
+                {
+                    statusValue.Text = $"[WARN] Tag discovery failed: {ex.Message}";
+                    statusValue.ForeColor = Color.DarkOrange;
+                    appendStatusLog(statusValue.Text);
+                }
                 tagRefreshTimer.Start();
 
                 // Connection settings stay locked while connected; the disconnect button is the
@@ -244,8 +254,11 @@ public partial class MainWindow : Form
 
             // Color follows keyword order: any text containing "Connected" turns green, including
             // longer messages that also hold an error, so status wording must keep that word out
-            // of failure messages.
-            if (message.Contains("[OK]") || message.IndexOf("Connected", StringComparison.OrdinalIgnoreCase) >= 0)
+            // of failure messages. "Disconnected" and "not connected" do not count as connected.
+            if (message.Contains("[OK]") ||
+                (message.IndexOf("Connected", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                 message.IndexOf("Disconnected", StringComparison.OrdinalIgnoreCase) < 0 &&
+                 message.IndexOf("not connected", StringComparison.OrdinalIgnoreCase) < 0))
             {
                 owner.statusValue.ForeColor = Color.Green;
                 owner.Window.UpdateOPCStatus(true, DateTime.Now);
@@ -375,7 +388,17 @@ public partial class MainWindow : Form
 
         internal async void OnCheckClicked(object? s, EventArgs e)
         {
-            var result = await runCheckAsync(true);
+            AlvaTix.CloudClient.Services.ClientUpdateCheckInfo result;
+            try
+            {
+                result = await runCheckAsync(true);
+            }
+            catch (Exception ex)
+            {
+                refreshState();
+                MessageBox.Show("Update check failed: " + ex.Message, "Update Check Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             if (result.Mandatory)
             {
                 MessageBox.Show($"Mandatory update {result.LatestVersion} is required.", "Mandatory Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -74,7 +74,15 @@ namespace AlvaTix.CloudClient.Forms
                             // reports success but drops during the delay counts as a failure.
                             if (reconnected && Window._opcuaService.IsConnected)
                             {
-                                int tagsLoaded = await discoverAndApplyTagsAsync(reconnectServerUrl, false);
+                                int tagsLoaded = 0;
+                                try
+                                {
+                                    tagsLoaded = await discoverAndApplyTagsAsync(reconnectServerUrl, false);
+                                }
+                                catch (Exception ex)
+                                {
+                                    appendStatusLog($"[WARN] Tag discovery failed: {ex.Message}");
+                                }
                                 statusValue.Text = tagsLoaded > 0
                                     ? $"[OK] Reconnected - {tagsLoaded} tags loaded"
                                     : "[OK] Reconnected successfully!";
@@ -104,8 +112,8 @@ namespace AlvaTix.CloudClient.Forms
                 }
                 finally
                 {
-                    // The finally block restores the button even if the connect or tag discovery
-                    // throws. An exception still escapes this async void handler.
+                    // The finally block restores the button even if the connect throws. An
+                    // exception from the connect still escapes this async void handler.
                     refreshBtn.Enabled = true;
                     refreshBtn.Text = "Refresh Status";
                 }
@@ -161,7 +169,7 @@ namespace AlvaTix.CloudClient.Forms
                     }
 
                     // Show discovered nodes in a dialog
-                    Form dialogForm = new Form
+                    using Form dialogForm = new Form
                     {
                         Text = "Available OPC UA Nodes",
                         Width = 600,
@@ -266,9 +274,12 @@ namespace AlvaTix.CloudClient.Forms
 
                     // Because this check runs after the security check, the same message can stop
                     // auto-retry and still turn green if it also contains "Connected". The
-                    // case-insensitive match also hits "Disconnected" and "Reconnected", which are
-                    // treated as success too.
-                    if (message.Contains("[OK]") || message.IndexOf("Connected", StringComparison.OrdinalIgnoreCase) >= 0)
+                    // case-insensitive match also hits "Reconnected", which is treated as success
+                    // too; "Disconnected" and "not connected" are not.
+                    if (message.Contains("[OK]") ||
+                        (message.IndexOf("Connected", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                         message.IndexOf("Disconnected", StringComparison.OrdinalIgnoreCase) < 0 &&
+                         message.IndexOf("not connected", StringComparison.OrdinalIgnoreCase) < 0))
                     {
                         statusValue.ForeColor = Color.Green;
                         Window.UpdateOPCStatus(true, DateTime.Now);

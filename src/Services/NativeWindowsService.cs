@@ -27,6 +27,7 @@ internal static class NativeWindowsService
     private const int ServiceStopped = 0x00000001;
     private const int ServiceAcceptStop = 0x00000001;
     private const int ServiceControlStop = 0x00000001;
+    private const int ErrorServiceSpecificError = 1066;
 
     public static void Run(string serviceName, Func<CancellationToken, Task> worker)
     {
@@ -37,7 +38,7 @@ internal static class NativeWindowsService
         // kept alive after dispatch.
         ServiceMainCallback callback = null;
 
-        void ReportStatus(int state, int accepted = 0, int waitHint = 0)
+        void ReportStatus(int state, int accepted = 0, int waitHint = 0, int serviceExitCode = 0)
         {
             // Until ServiceMain has registered its control handler there is no handle to report
             // against, so status updates are dropped.
@@ -52,6 +53,8 @@ internal static class NativeWindowsService
                 CurrentState = state,
                 ControlsAccepted = accepted,
                 WaitHint = waitHint,
+                Win32ExitCode = serviceExitCode == 0 ? 0 : ErrorServiceSpecificError,
+                ServiceSpecificExitCode = serviceExitCode,
             };
             SetServiceStatus(statusHandle, ref status);
         }
@@ -77,6 +80,7 @@ internal static class NativeWindowsService
             // stop is accepted only once running is reported.
             ReportStatus(ServiceStartPending, 0, 30000);
             ReportStatus(ServiceRunning, ServiceAcceptStop);
+            int serviceExitCode = 0;
             try
             {
                 // Blocks ServiceMain until the worker finishes, because returning early would let
@@ -88,12 +92,14 @@ internal static class NativeWindowsService
             }
             catch
             {
+                // Any other failure stops the service with an error code, so the service manager
+                // can run its recovery actions.
+                serviceExitCode = 1;
             }
             finally
             {
-                // Stopped is reported however the worker ends, since both cancellation and any
-                // other exception are swallowed above.
-                ReportStatus(ServiceStopped);
+                // Stopped is reported however the worker ends; only a failure carries an exit code.
+                ReportStatus(ServiceStopped, serviceExitCode: serviceExitCode);
                 stopSource.Dispose();
             }
         }

@@ -66,7 +66,7 @@ public static class UpdateService
 
     /// <summary>
     /// Asks the backend for the newest release of the channel. Within an hour of the last check an
-    /// unforced call gives the stored answer; a failure is recorded and gives "no update".
+    /// unforced call gives the stored answer; a failure is recorded and thrown.
     /// </summary>
     public static async Task<ClientUpdateCheckInfo> CheckForUpdatesAsync(string? baseUrl, string? clientId, string? agentId, bool force)
     {
@@ -89,9 +89,13 @@ public static class UpdateService
         catch (Exception ex)
         {
             settings.LastStatus = $"[WARN] Update check failed: {ex.Message}";
+            throw;
         }
-        settings.LastCheckUtc = DateTime.UtcNow;
-        Save(settings);
+        finally
+        {
+            settings.LastCheckUtc = DateTime.UtcNow;
+            Save(settings);
+        }
         return result;
     }
 
