@@ -90,7 +90,7 @@ public partial class MainWindow : Form
         w.disconnectBtn = AddButton(connection, "disconnectBtn", "Disconnect", w.OnDisconnectClicked);
         w.disconnectBtn.Enabled = false;
         w.refreshBtn = AddButton(connection, "refreshBtn", "Refresh Status", w.OnRefreshStatusClicked);
-        w.browseBtn = AddButton(connection, "browseBtn", "Browse Nodes", w.OnBrowseNodesClickedWithErrorHandling);
+        w.browseBtn = AddButton(connection, "browseBtn", "Browse Nodes", w.OnBrowseNodesClicked);
         w.saveBtn = AddButton(connection, "saveBtn", "Save", (s, e) =>
         {
             SaveConnectionSettings(w.serverCombo.Text, w.authCombo.SelectedIndex == 1, _autoRetryIntervalMs);

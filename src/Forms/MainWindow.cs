@@ -143,7 +143,7 @@ namespace AlvaTix.CloudClient.Forms
             /// Browses only the direct children of the Objects folder and shows them in a modal
             /// list for copying node IDs.
             /// </summary>
-            internal async void OnBrowseNodesClickedWithErrorHandling(object sender, EventArgs e)
+            internal async void OnBrowseNodesClicked(object sender, EventArgs e)
             {
                 if (!Window._opcuaService.IsConnected)
                 {

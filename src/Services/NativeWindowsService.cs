@@ -59,7 +59,7 @@ internal static class NativeWindowsService
             SetServiceStatus(statusHandle, ref status);
         }
 
-        int HandleControl(int control, int a, IntPtr d, IntPtr e)
+        int HandleControl(int control, int eventType, IntPtr eventData, IntPtr context)
         {
             // Stop is the only control acted on; it reports stop-pending with a 30-second wait
             // hint and then cancels the worker's token.
@@ -72,7 +72,7 @@ internal static class NativeWindowsService
             return 0;
         }
 
-        void ServiceMain(int a, IntPtr d)
+        void ServiceMain(int argc, IntPtr argv)
         {
             stopSource = new CancellationTokenSource();
             statusHandle = RegisterServiceCtrlHandlerEx(serviceName, controlHandler, IntPtr.Zero);
