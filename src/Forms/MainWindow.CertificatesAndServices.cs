@@ -374,7 +374,7 @@ exit $LASTEXITCODE
                     statusValue.Text = "Discovering tags...";
                     try
                     {
-                        await discoverAndApplyTagsAsync(serverUrl, true);
+                        await DiscoverAndApplyTagsAsync(serverUrl, true);
                     }
                     catch (Exception ex)
                     {
@@ -431,8 +431,6 @@ exit $LASTEXITCODE
                     certStatusValue.ForeColor = Color.Orange;
                     await Task.Run(OnGenerateCertificate);
 
-                    string certPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                                   "AlvaTix", "Certificates", "AlvaTixClient.pfx");
                     try
                     {
                         var cert = new X509Certificate2(certPath, "CERTIFICATE_PASSWORD_PLACEHOLDER");

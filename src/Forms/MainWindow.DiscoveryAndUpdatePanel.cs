@@ -166,7 +166,7 @@ public partial class MainWindow : Form
                 // session up and is reported in the status.
                 try
                 {
-                    await discoverAndApplyTagsAsync(serverUrl, true);
+                    await DiscoverAndApplyTagsAsync(serverUrl, true);
                 }
                 catch (Exception ex)
                 {

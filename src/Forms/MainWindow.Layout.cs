@@ -73,60 +73,58 @@ public partial class MainWindow : Form
             tagRefreshTimer = new System.Windows.Forms.Timer { Interval = 1000 },
             appendStatusLog = line => statusLog.AppendText($"[{DateTime.Now:HH:mm:ss}] {line}{Environment.NewLine}")
         };
-        _workflows.discoverAndApplyTagsAsync = _workflows.DiscoverAndApplyTagsAsync;
-        var w = _workflows;
 
         _advancedConfigPanel = new FlowLayoutPanel { Name = "advancedConfigPanel", Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 
         var connection = AddGroup("connectionGroup", "Connection");
-        w.serverCombo = Add(connection, new ComboBox { Width = 340 }, "serverCombo", "Server:");
-        w.serverCombo.Items.Add("opc.tcp://localhost:49320 [Kepware]");
-        w.serverCombo.Text = string.IsNullOrWhiteSpace(settings.ServerText) ? "opc.tcp://localhost:49320 [Kepware]" : settings.ServerText;
-        w.authCombo = Add(connection, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 }, "authCombo", "Auth:");
-        w.authCombo.Items.AddRange(new object[] { "Anonymous", "Certificate" });
-        w.authCombo.SelectedIndex = _lastUseCertificate ? 1 : 0;
-        connection.SetFlowBreak(w.authCombo, true);
-        w.connectBtn = AddButton(connection, "connectBtn", "Connect", w.OnConnectClick);
-        w.disconnectBtn = AddButton(connection, "disconnectBtn", "Disconnect", w.OnDisconnectClicked);
-        w.disconnectBtn.Enabled = false;
-        w.refreshBtn = AddButton(connection, "refreshBtn", "Refresh Status", w.OnRefreshStatusClicked);
-        w.browseBtn = AddButton(connection, "browseBtn", "Browse Nodes", w.OnBrowseNodesClicked);
-        w.saveBtn = AddButton(connection, "saveBtn", "Save", (s, e) =>
+        _workflows.serverCombo = Add(connection, new ComboBox { Width = 340 }, "serverCombo", "Server:");
+        _workflows.serverCombo.Items.Add("opc.tcp://localhost:49320 [Kepware]");
+        _workflows.serverCombo.Text = string.IsNullOrWhiteSpace(settings.ServerText) ? "opc.tcp://localhost:49320 [Kepware]" : settings.ServerText;
+        _workflows.authCombo = Add(connection, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 }, "authCombo", "Auth:");
+        _workflows.authCombo.Items.AddRange(new object[] { "Anonymous", "Certificate" });
+        _workflows.authCombo.SelectedIndex = _lastUseCertificate ? 1 : 0;
+        connection.SetFlowBreak(_workflows.authCombo, true);
+        _workflows.connectBtn = AddButton(connection, "connectBtn", "Connect", _workflows.OnConnectClick);
+        _workflows.disconnectBtn = AddButton(connection, "disconnectBtn", "Disconnect", _workflows.OnDisconnectClicked);
+        _workflows.disconnectBtn.Enabled = false;
+        _workflows.refreshBtn = AddButton(connection, "refreshBtn", "Refresh Status", _workflows.OnRefreshStatusClicked);
+        _workflows.browseBtn = AddButton(connection, "browseBtn", "Browse Nodes", _workflows.OnBrowseNodesClicked);
+        _workflows.saveBtn = AddButton(connection, "saveBtn", "Save", (s, e) =>
         {
-            SaveConnectionSettings(w.serverCombo.Text, w.authCombo.SelectedIndex == 1, _autoRetryIntervalMs);
-            w.appendStatusLog("[OK] Connection settings saved");
+            SaveConnectionSettings(_workflows.serverCombo.Text, _workflows.authCombo.SelectedIndex == 1, _autoRetryIntervalMs);
+            _workflows.appendStatusLog("[OK] Connection settings saved");
         });
-        connection.SetFlowBreak(w.saveBtn, true);
-        w.statusValue = AddValue(connection, "statusValue", "Status:", "⚪ Disconnected");
-        w.lastCheckValue = AddValue(connection, "lastCheckValue", "Last check:");
+        connection.SetFlowBreak(_workflows.saveBtn, true);
+        _workflows.statusValue = AddValue(connection, "statusValue", "Status:", "⚪ Disconnected");
+        _workflows.lastCheckValue = AddValue(connection, "lastCheckValue", "Last check:");
         connection.Controls.Add(statusLog);
 
         var certificate = AddGroup("certificateGroup", "Certificate");
-        w.certStatusValue = AddValue(certificate, "certStatusValue", "Status:");
-        w.certThumbprintValue = AddValue(certificate, "certThumbprintValue", "Thumbprint:");
-        w.certExpiryValue = AddValue(certificate, "certExpiryValue", "Expires:");
-        AddButton(certificate, "genCertBtn", "Generate Certificate", w.GenCert_Click);
-        AddButton(certificate, "exportCertBtn", "Export Certificate", w.OnExportCertificateClicked);
-        AddButton(certificate, "viewCertBtn", "View Details", w.OnViewCertificateClicked);
-        AddButton(certificate, "deleteCertBtn", "Delete", w.OnDeleteCertificateClicked);
-        w.autoTrustBtn = AddButton(certificate, "autoTrustBtn", "Auto-Trust in Kepware (Admin)", w.AutoTrustClick);
+        _workflows.certStatusValue = AddValue(certificate, "certStatusValue", "Status:");
+        _workflows.certThumbprintValue = AddValue(certificate, "certThumbprintValue", "Thumbprint:");
+        _workflows.certExpiryValue = AddValue(certificate, "certExpiryValue", "Expires:");
+        AddButton(certificate, "genCertBtn", "Generate Certificate", _workflows.GenCert_Click);
+        AddButton(certificate, "exportCertBtn", "Export Certificate", _workflows.OnExportCertificateClicked);
+        AddButton(certificate, "viewCertBtn", "View Details", _workflows.OnViewCertificateClicked);
+        AddButton(certificate, "deleteCertBtn", "Delete", _workflows.OnDeleteCertificateClicked);
+        _workflows.autoTrustBtn = AddButton(certificate, "autoTrustBtn", "Auto-Trust in Kepware (Admin)", _workflows.AutoTrustClick);
 
         var services = AddGroup("servicesGroup", "Services && Permissions");
-        w.collectorSvcVal = AddValue(services, "collectorSvcVal", "Collector service:");
-        w.updaterSvcVal = AddValue(services, "updaterSvcVal", "Updater service:");
-        w.permProcessVal = AddValue(services, "permProcessVal", "Process:");
-        w.permStoreVal = AddValue(services, "permStoreVal", "Data store:");
-        w.permOpcAuthVal = AddValue(services, "permOpcAuthVal", "OPC UA security:");
-        w.btnRestartCollector = AddButton(services, "btnRestartCollector", "🔄 Restart Collector", w.RestartCollectorClick);
-        w.btnStopCollector = AddButton(services, "btnStopCollector", "Stop Collector", w.StopCollectorClick);
-        w.btnStartCollector = AddButton(services, "btnStartCollector", "Start Collector", w.StartCollectorClick);
-        services.SetFlowBreak(w.btnStartCollector, true);
-        w.btnRestartUpdater = AddButton(services, "btnRestartUpdater", "🔄 Restart Updater", w.RestartUpdaterClick);
-        w.btnStopUpdater = AddButton(services, "btnStopUpdater", "Stop Updater", w.StopUpdaterClick);
-        w.btnStartUpdater = AddButton(services, "btnStartUpdater", "Start Updater", w.StartUpdaterClick);
-        services.SetFlowBreak(w.btnStartUpdater, true);
-        w.btnRestartBoth = AddButton(services, "btnRestartBoth", "⚡ Restart Both Services", w.RestartBothClick);
-        w.btnFixPerms = AddButton(services, "btnFixPerms", "🛡\uFE0F Grant Full DB Permissions", w.FixPermissionsClick);
+        _workflows.collectorSvcVal = AddValue(services, "collectorSvcVal", "Collector service:");
+        _workflows.updaterSvcVal = AddValue(services, "updaterSvcVal", "Updater service:");
+        _workflows.permProcessVal = AddValue(services, "permProcessVal", "Process:");
+        _workflows.permStoreVal = AddValue(services, "permStoreVal", "Data store:");
+        _workflows.permOpcAuthVal = AddValue(services, "permOpcAuthVal", "OPC UA security:");
+        _workflows.btnRestartCollector = AddButton(services, "btnRestartCollector", "🔄 Restart Collector", _workflows.RestartCollectorClick);
+        _workflows.btnStopCollector = AddButton(services, "btnStopCollector", "Stop Collector", _workflows.StopCollectorClick);
+        _workflows.btnStartCollector = AddButton(services, "btnStartCollector", "Start Collector", _workflows.StartCollectorClick);
+        services.SetFlowBreak(_workflows.btnStartCollector, true);
+        _workflows.btnRestartUpdater = AddButton(services, "btnRestartUpdater", "🔄 Restart Updater", _workflows.RestartUpdaterClick);
+        _workflows.btnStopUpdater = AddButton(services, "btnStopUpdater", "Stop Updater", _workflows.StopUpdaterClick);
+        _workflows.btnStartUpdater = AddButton(services, "btnStartUpdater", "Start Updater", _workflows.StartUpdaterClick);
+        services.SetFlowBreak(_workflows.btnStartUpdater, true);
+        _workflows.btnRestartBoth = AddButton(services, "btnRestartBoth", "⚡ Restart Both Services", _workflows.RestartBothClick);
+        _workflows.btnFixPerms = AddButton(services, "btnFixPerms", "🛡\uFE0F Grant Full DB Permissions", _workflows.FixPermissionsClick);
 
         var buffer = AddGroup("bufferGroup", "Data Buffer");
         _bufferStatusValue = AddValue(buffer, "bufferStatusValue", "Gaps:");
@@ -142,17 +140,16 @@ public partial class MainWindow : Form
             channelCombo = Add(updates, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 }, "channelCombo", "Channel:"),
             notesBox = new TextBox { Name = "notesBox", Multiline = true, ReadOnly = true, Size = new Size(1020, 60) }
         };
-        var u = _updatePanel;
-        u.refreshState = u.RefreshView;
-        u.runCheckAsync = u.RunUpdateCheck;
-        u.channelCombo.Items.AddRange(new object[] { "stable", "beta" });
-        u.channelCombo.SelectedItem = UpdateService.GetSettingsSnapshot().ReleaseChannel;
-        u.channelCombo.SelectedIndexChanged += u.OnChannelChanged;
-        updates.SetFlowBreak(u.channelCombo, true);
-        updates.Controls.Add(u.notesBox);
-        u.checkBtn = AddButton(updates, "checkUpdateBtn", "Check for Updates", u.OnCheckClicked);
-        u.downloadBtn = AddButton(updates, "downloadUpdateBtn", "Download Update", u.OnDownloadClicked);
-        u.installBtn = AddButton(updates, "installUpdateBtn", "Install Update", u.OnInstallClicked);
+        _updatePanel.refreshState = _updatePanel.RefreshView;
+        _updatePanel.runCheckAsync = _updatePanel.RunUpdateCheck;
+        _updatePanel.channelCombo.Items.AddRange(new object[] { "stable", "beta" });
+        _updatePanel.channelCombo.SelectedItem = UpdateService.GetSettingsSnapshot().ReleaseChannel;
+        _updatePanel.channelCombo.SelectedIndexChanged += _updatePanel.OnChannelChanged;
+        updates.SetFlowBreak(_updatePanel.channelCombo, true);
+        updates.Controls.Add(_updatePanel.notesBox);
+        _updatePanel.checkBtn = AddButton(updates, "checkUpdateBtn", "Check for Updates", _updatePanel.OnCheckClicked);
+        _updatePanel.downloadBtn = AddButton(updates, "downloadUpdateBtn", "Download Update", _updatePanel.OnDownloadClicked);
+        _updatePanel.installBtn = AddButton(updates, "installUpdateBtn", "Install Update", _updatePanel.OnInstallClicked);
 
         _tagListView = new ListView { Name = "tagListView", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
         foreach (var (column, width) in new[] { ("Name", 260), ("Value", 200), ("Quality", 160), ("Time", 120), ("Updates", 90) })
@@ -181,14 +178,14 @@ public partial class MainWindow : Form
         Controls.Add(navigation);
         Controls.Add(statusStrip);
 
-        _opcuaService.StatusMessage += w.OnStatusMessage;
+        _opcuaService.StatusMessage += _workflows.OnStatusMessage;
         _opcuaService.ConnectionLost += (s, lostAt) => RunOnWindow(() => OnConnectionLost(lostAt));
-        _opcuaService.Reconnected += (s, reconnectedAt) => RunOnWindow(() => w.ReconnectGapFillAsync(reconnectedAt));
+        _opcuaService.Reconnected += (s, reconnectedAt) => RunOnWindow(() => _workflows.ReconnectGapFillAsync(reconnectedAt));
         _autoRetryTimer.Interval = _autoRetryIntervalMs;
         _autoRetryTimer.Tick += OnAutoRetryTick;
-        w.tagRefreshTimer.Tick += (s, e) => RefreshDashboard();
+        _workflows.tagRefreshTimer.Tick += (s, e) => RefreshDashboard();
         _connectionCheckTimer.Tick += (s, e) => CheckConnectionsAsync();
-        Shown += w.OnAutoStartupConnect;
+        Shown += _workflows.OnAutoStartupConnect;
         Shown += async (s, e) =>
         {
             CheckConnectionsAsync();
@@ -198,14 +195,14 @@ public partial class MainWindow : Form
         FormClosed += (s, e) =>
         {
             _autoRetryTimer.Stop();
-            w.tagRefreshTimer.Stop();
+            _workflows.tagRefreshTimer.Stop();
             _connectionCheckTimer.Stop();
             _opcuaService.Disconnect();
         };
 
         RefreshCertificateLabels();
-        w.RefreshPermissionStatus();
-        u.RefreshView();
+        _workflows.RefreshPermissionStatus();
+        _updatePanel.RefreshView();
     }
 
     private FlowLayoutPanel AddGroup(string name, string title)
@@ -467,7 +464,6 @@ public partial class MainWindow : Form
         public Button btnStartUpdater = null!;
         public Button btnRestartBoth = null!;
         public Button btnFixPerms = null!;
-        public Func<string, bool, Task<int>> discoverAndApplyTagsAsync = null!;
         public Action<string> appendStatusLog = null!;
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace AlvaTix.CloudClient.Forms
                                 int tagsLoaded = 0;
                                 try
                                 {
-                                    tagsLoaded = await discoverAndApplyTagsAsync(reconnectServerUrl, false);
+                                    tagsLoaded = await DiscoverAndApplyTagsAsync(reconnectServerUrl, false);
                                 }
                                 catch (Exception ex)
                                 {
