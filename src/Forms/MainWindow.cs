@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using AlvaTix.CloudClient.Services;
 
 namespace AlvaTix.CloudClient.Forms
 {
@@ -158,7 +159,7 @@ namespace AlvaTix.CloudClient.Forms
 
                 try
                 {
-                    var nodes = await Window._opcuaService.BrowseNodesAsync("i=85");  // Objects folder
+                    var nodes = await Window._opcuaService.BrowseNodesAsync(OpcUaService.ObjectsFolder);
 
                     if (nodes.Count == 0)
                     {

@@ -13,7 +13,7 @@ namespace AlvaTix.CloudClient.Services;
 /// </summary>
 public class OpcUaService
 {
-    private const string ObjectsFolder = "i=85";
+    public const string ObjectsFolder = "i=85";
     private const string ServerCurrentTime = "i=2258";
 
     private readonly object _sync = new();
