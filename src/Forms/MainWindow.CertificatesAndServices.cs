@@ -157,7 +157,7 @@ namespace AlvaTix.CloudClient.Forms
 
             // Shared helper: run service command elevated and refresh status; true when the command
             // ran to its end with exit code 0
-            internal async Task<bool> RunServiceCommandAsync(string serviceCmd, Action onDone = null!)
+            internal async Task<bool> RunServiceCommandAsync(string serviceCmd, Action? onDone = null)
             {
                 string escapedCmd = serviceCmd.Replace("'", "''");
                 string psScript = $@"
